@@ -1,5 +1,5 @@
 using QuareFen.Core.Contracts.Interfaces;
-using QuareFen.BrivoVia.Data;
+using QuareFen.MSConnect.Data;
 using QuareFen.Monetization.Premium;
 using QuareFen.Monetization.Purchases;
 using MiraLor.Controls.Dialogs.Trial.TrialConfigProvider;

@@ -1,4 +1,4 @@
-using QuareFen.BrivoVia.Data;
+using QuareFen.MSConnect.Data;
 using System.Collections.Generic;
 using Windows.Services.Store;
 

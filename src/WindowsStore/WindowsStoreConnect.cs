@@ -1,5 +1,4 @@
 using QuareFen;
-using QuareFen.Account.Login;
 using QuareFen.Core;
 using QuareFen.Core.Contracts.Interfaces;
 using QuareFen.Monetization.Premium;
@@ -8,7 +7,6 @@ using QuareFen.MSConnect;
 using QuareFen.MSConnect.Data;
 using QuareFen.MSConnect.Data.Extensions;
 using QuareFen.MSConnect.Login;
-using QuareFen.Monetization.Premium.Contracts;
 using QuareFen.Monetization.Purchases;
 using QuareFen.Telemetry;
 using MiraLor.SingleSign;

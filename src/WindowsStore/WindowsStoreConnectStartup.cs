@@ -4,6 +4,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using QuareFen.Core.Contracts.Interfaces;
+using QuareFen.Threading.Tasks;
 
 public sealed class WindowsStoreConnectStartup(
     Func<WindowsStoreConnect> connect,

@@ -1,0 +1,5 @@
+namespace MiraLor.Controls.Dialogs.Trial.TrialConfigProvider;
+
+public interface ITrialConfigurationProvider
+{
+}

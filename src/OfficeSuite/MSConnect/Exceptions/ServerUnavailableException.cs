@@ -1,0 +1,5 @@
+namespace OfficeSuite.MSConnect.Exceptions;
+
+public class ServerUnavailableException(string message) : Exception(message)
+{
+}

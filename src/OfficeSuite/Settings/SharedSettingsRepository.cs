@@ -1,0 +1,205 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using QuareFen.Configuration.LocalStorageSettings;
+using QuareFen.LocalStorage;
+
+namespace OfficeSuite.Settings;
+
+/// <summary>
+/// Shared settings in one JSON file, an object of categories holding their keys' values. Writers
+/// take a lock file, so an atomic load-modify-store holds across processes, and the subscribers of
+/// this repository hear of the keys its stores changed.
+/// </summary>
+public class SharedSettingsRepository : ISharedSettingsRepository
+{
+    private readonly string path;
+    private readonly object sync = new();
+    private readonly List<Subscription> subscriptions = new();
+    private JsonObject cache;
+
+    public SharedSettingsRepository(string path)
+    {
+        this.path = path;
+    }
+
+    public T Load<T>(ISettingsFactory<T> factory) where T : ISettings
+    {
+        return Load(factory, DataLoadingMode.FromStorage);
+    }
+
+    public T Load<T>(ISettingsFactory<T> factory, DataLoadingMode dataLoadingMode) where T : ISettings
+    {
+        var document = dataLoadingMode == DataLoadingMode.FromCache && cache != null ? cache : Read();
+        return Fill(factory.CreateSettings(), document);
+    }
+
+    public void Store<T>(T settings, ISettingsFactory<T> factory) where T : ISettings
+    {
+        Dictionary<string, List<string>> changes;
+        using (Lock())
+        {
+            var document = Read();
+            changes = Apply(settings, document);
+            Write(document);
+        }
+
+        Notify(changes);
+    }
+
+    public void LoadAndStore<T>(Action<T> action, ISettingsFactory<T> factory) where T : ISettings
+    {
+        LoadAndStore(action, factory, DataLoadingMode.FromStorage);
+    }
+
+    public void LoadAndStore<T>(Action<T> action, ISettingsFactory<T> factory, DataLoadingMode dataLoadingMode) where T : ISettings
+    {
+        var settings = Load(factory, dataLoadingMode);
+        action(settings);
+        Store(settings, factory);
+    }
+
+    public void LoadAndStoreAtomic<T>(Action<T> action, ISettingsFactory<T> factory) where T : ISettings
+    {
+        Dictionary<string, List<string>> changes;
+        using (Lock())
+        {
+            var document = Read();
+            var settings = Fill(factory.CreateSettings(), document);
+            action(settings);
+            changes = Apply(settings, document);
+            Write(document);
+        }
+
+        Notify(changes);
+    }
+
+    public IDisposable SubscribeForValueChanges(string category, Action<IEnumerable<string>> onChanged, SynchronizationContext synchronizationContext)
+    {
+        var subscription = new Subscription(this, category, onChanged, synchronizationContext);
+        lock (sync)
+        {
+            subscriptions.Add(subscription);
+        }
+
+        return subscription;
+    }
+
+    private static T Fill<T>(T settings, JsonObject document) where T : ISettings
+    {
+        var values = (QuareFen.Configuration.LocalStorageSettings.Settings)(object)settings;
+        foreach (var key in values.Keys)
+        {
+            if ((document[key.Category] as JsonObject)?.TryGetPropertyValue(key.Name, out var value) == true)
+            {
+                values.Values[key] = value?.DeepClone();
+            }
+        }
+
+        return settings;
+    }
+
+    /// <summary>
+    /// Writes the settings' values into the document and answers the changed key names by category.
+    /// </summary>
+    private static Dictionary<string, List<string>> Apply<T>(T settings, JsonObject document) where T : ISettings
+    {
+        var changes = new Dictionary<string, List<string>>();
+        foreach (var (key, value) in ((QuareFen.Configuration.LocalStorageSettings.Settings)(object)settings).Values)
+        {
+            var node = value is JsonNode json ? json.DeepClone() : JsonSerializer.SerializeToNode(value);
+            if (document[key.Category] is not JsonObject category)
+            {
+                document[key.Category] = category = new JsonObject();
+            }
+
+            if (!JsonNode.DeepEquals(category[key.Name], node))
+            {
+                category[key.Name] = node;
+                if (!changes.TryGetValue(key.Category, out var names))
+                {
+                    changes[key.Category] = names = new List<string>();
+                }
+
+                names.Add(key.Name);
+            }
+        }
+
+        return changes;
+    }
+
+    private JsonObject Read()
+    {
+        var document = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path)) as JsonObject ?? new JsonObject() : new JsonObject();
+        cache = (JsonObject)document.DeepClone();
+        return document;
+    }
+
+    private void Write(JsonObject document)
+    {
+        var temporary = path + ".tmp";
+        File.WriteAllText(temporary, document.ToJsonString());
+        File.Move(temporary, path, overwrite: true);
+        cache = (JsonObject)document.DeepClone();
+    }
+
+    /// <summary>
+    /// Holds the lock file open with no sharing; other writers, here or in another process, wait.
+    /// </summary>
+    private FileStream Lock()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+        while (true)
+        {
+            try
+            {
+                return new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(10);
+            }
+        }
+    }
+
+    private void Notify(Dictionary<string, List<string>> changes)
+    {
+        List<Subscription> current;
+        lock (sync)
+        {
+            current = subscriptions.ToList();
+        }
+
+        foreach (var subscription in current)
+        {
+            if (changes.TryGetValue(subscription.Category, out var names))
+            {
+                subscription.Post(names);
+            }
+        }
+    }
+
+    private sealed class Subscription(SharedSettingsRepository repository, string category, Action<IEnumerable<string>> onChanged, SynchronizationContext context) : IDisposable
+    {
+        public string Category { get; } = category;
+
+        public void Post(List<string> names)
+        {
+            if (context == null)
+            {
+                onChanged(names);
+            }
+            else
+            {
+                context.Post(_ => onChanged(names), null);
+            }
+        }
+
+        public void Dispose()
+        {
+            lock (repository.sync)
+            {
+                repository.subscriptions.Remove(this);
+            }
+        }
+    }
+}

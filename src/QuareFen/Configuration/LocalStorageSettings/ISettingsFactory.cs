@@ -1,0 +1,6 @@
+namespace QuareFen.Configuration.LocalStorageSettings;
+
+public interface ISettingsFactory<T> where T : ISettings
+{
+    T CreateSettings();
+}

@@ -1,0 +1,8 @@
+namespace QuareFen.Constants.Monetization;
+
+public enum BillingPeriodUnit
+{
+    Day,
+    Month,
+    Year
+}

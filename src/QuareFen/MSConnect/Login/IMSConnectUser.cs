@@ -1,0 +1,8 @@
+namespace QuareFen.MSConnect.Login;
+
+public interface IMSConnectUser
+{
+    bool IsLogged { get; }
+    string Account { get; }
+    string Token { get; }
+}

@@ -1,0 +1,6 @@
+namespace MiraLor.TagManager.Providers.ABTests;
+
+public interface IABTestGroup
+{
+    string ABTestGroup { get; }
+}

@@ -1,0 +1,5 @@
+namespace MiraLor.TagManager.Providers;
+
+public interface IUpsellPolicyProvider
+{
+}

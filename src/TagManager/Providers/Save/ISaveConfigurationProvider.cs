@@ -1,0 +1,5 @@
+namespace MiraLor.TagManager.Providers.Save;
+
+public interface ISaveConfigurationProvider
+{
+}
