@@ -27,7 +27,10 @@ public sealed class StoreContext
     /// <summary>The campaign the app was installed from, recorded in licences and purchases.</summary>
     public string InstallCampaignId { get; set; } = string.Empty;
 
-    /// <summary>While set, product queries fail with it as their ExtendedError.</summary>
+    /// <summary>
+    /// While set, the Store fails: product queries answer it as their ExtendedError and the licence
+    /// request throws it.
+    /// </summary>
     public Exception QueryError { get; set; }
 
     public void SetAppProduct(StoreProduct product)
@@ -53,6 +56,11 @@ public sealed class StoreContext
 
     public Task<StoreAppLicense> GetAppLicenseAsync()
     {
+        if (QueryError != null)
+        {
+            return Task.FromException<StoreAppLicense>(QueryError);
+        }
+
         var json = string.IsNullOrEmpty(InstallCampaignId)
             ? "{}"
             : JsonSerializer.Serialize(new Dictionary<string, string> { ["customPolicyField1"] = InstallCampaignId });
