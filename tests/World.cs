@@ -99,7 +99,11 @@ public sealed class World :
     public void Start()
     {
         Repository = new SharedSettingsRepository(SettingsPath);
+        // Built outside the test runner's context, so settings notifications arrive before a save returns.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
         Settings = new WindowsStoreSettings(Repository, this);
+        SynchronizationContext.SetSynchronizationContext(context);
         MicrosoftStore = new MicrosoftStore(this, this, this);
         var verifier = new PurchaseVerifier(this);
         Mode = new MicrosoftStoreApplicationMode(verifier, this, this, this, this, this, this, this, this);

@@ -1,0 +1,58 @@
+using MiraLor.WindowsStore.Settings;
+using OfficeSuite.Settings;
+using Xunit;
+
+namespace Tests;
+
+public class SettingsTests
+{
+    private sealed class QueueContext : SynchronizationContext
+    {
+        public readonly List<(SendOrPostCallback, object)> Posted = new();
+
+        public override void Post(SendOrPostCallback d, object state) => Posted.Add((d, state));
+    }
+
+    [Fact]
+    public void AtomicWritesFromTwoRepositoriesOnOneFileLoseNothing()
+    {
+        var world = new World();
+        var barrier = new Barrier(2);
+        var writers = new[] { "a", "b" }.Select(prefix => new Thread(() =>
+        {
+            var settings = new WindowsStoreSettings(new SharedSettingsRepository(world.SettingsPath), world);
+            barrier.SignalAndWait();
+            for (var i = 0; i < 50; i++)
+            {
+                settings.OccupyPurchaseForAccount(prefix + i);
+            }
+        })).ToList();
+        writers.ForEach(writer => writer.Start());
+        writers.ForEach(writer => writer.Join());
+
+        Assert.All(Enumerable.Range(0, 50), i => Assert.True(world.Settings.IsPurchaseOccupiedForAccount("a" + i) && world.Settings.IsPurchaseOccupiedForAccount("b" + i)));
+        world.Settings.ReleasePurchase("a3");
+        Assert.False(world.Settings.IsPurchaseOccupiedForAccount("a3"));
+    }
+
+    [Fact]
+    public void ChangedKeysArePostedToTheSubscribersOfTheRepositoryThatChangedThem()
+    {
+        var world = new World();
+        var other = new SharedSettingsRepository(world.SettingsPath);
+        var context = new QueueContext();
+        var heard = new List<string>();
+        var otherHeard = new List<string>();
+        using var subscription = world.Repository.SubscribeForValueChanges("IMicrosoftStoreSettings", names => heard.AddRange(names), context);
+        other.SubscribeForValueChanges("IMicrosoftStoreSettings", names => otherHeard.AddRange(names), null);
+
+        world.Settings.OccupyPurchaseForAnonymous("yearly");
+        world.Settings.OccupyPurchaseForAnonymous("yearly");
+
+        var (callback, state) = Assert.Single(context.Posted);
+        Assert.Empty(heard);
+        callback(state);
+        Assert.Equal(["OccupiedPurchasesForAnonymous"], heard);
+        Assert.Empty(otherHeard);
+    }
+}
