@@ -34,12 +34,6 @@ public class Host(string[] inApps, string oneOffStoreProductId, string oneOffInA
 
     public IEnumerable<string> InApps() => inApps;
 
-    public void SetInApps(string[] newInApps)
-    {
-        inApps = newInApps;
-        Changed?.Invoke(this, EventArgs.Empty);
-    }
-
     public void LogInfo(string message, Exception exception = null) => Log("info", message, exception);
     public void LogWarn(string message, Exception exception = null) => Log("warn", message, exception);
     public void LogError(string message, Exception exception = null) => Log("error", message, exception);

@@ -49,7 +49,13 @@ public sealed class StoreContext
     }
 
     /// <summary>Lets the next purchase request succeed.</summary>
-    public void AllowNextPurchase() => Interlocked.Increment(ref allowedPurchases);
+    public void AllowNextPurchase()
+    {
+        lock (sync)
+        {
+            allowedPurchases++;
+        }
+    }
 
     /// <summary>Makes the SKU owned, as a purchase made earlier would have.</summary>
     public void GrantLicense(StoreSku sku) => Acquire(sku);
@@ -106,10 +112,14 @@ public sealed class StoreContext
             return new StorePurchaseResult(StorePurchaseStatus.AlreadyPurchased);
         }
 
-        if (Interlocked.Decrement(ref allowedPurchases) < 0)
+        lock (sync)
         {
-            Interlocked.Increment(ref allowedPurchases);
-            return new StorePurchaseResult(StorePurchaseStatus.NotPurchased);
+            if (allowedPurchases == 0)
+            {
+                return new StorePurchaseResult(StorePurchaseStatus.NotPurchased);
+            }
+
+            allowedPurchases--;
         }
 
         Acquire(sku);
