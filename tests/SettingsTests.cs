@@ -36,7 +36,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void ChangedKeysArePostedToTheSubscribersOfTheRepositoryThatChangedThem()
+    public async Task ChangedKeysArePostedOnceToTheSubscribersOfEveryRepositoryOfTheFile()
     {
         var world = new World();
         var other = new SharedSettingsRepository(world.SettingsPath);
@@ -44,7 +44,7 @@ public class SettingsTests
         var heard = new List<string>();
         var otherHeard = new List<string>();
         using var subscription = world.Repository.SubscribeForValueChanges("IMicrosoftStoreSettings", names => heard.AddRange(names), context);
-        other.SubscribeForValueChanges("IMicrosoftStoreSettings", names => otherHeard.AddRange(names), null);
+        other.SubscribeForValueChanges("IMicrosoftStoreSettings", names => { lock (otherHeard) otherHeard.AddRange(names); }, null);
 
         world.Settings.OccupyPurchaseForAnonymous("yearly");
         world.Settings.OccupyPurchaseForAnonymous("yearly");
@@ -53,6 +53,18 @@ public class SettingsTests
         Assert.Empty(heard);
         callback(state);
         Assert.Equal(["OccupiedPurchasesForAnonymous"], heard);
-        Assert.Empty(otherHeard);
+        for (var i = 0; i < 100 && otherHeard.Count == 0; i++)
+        {
+            await Task.Delay(50);
+        }
+
+        await Task.Delay(200);
+        lock (otherHeard)
+        {
+            Assert.Equal(["OccupiedPurchasesForAnonymous"], otherHeard);
+        }
+
+        Assert.Single(context.Posted);
+        GC.KeepAlive(other);
     }
 }

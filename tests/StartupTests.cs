@@ -180,6 +180,31 @@ public class StartupTests
         Assert.Equal("yes", world.Settings.StoredPurchases["yearly"].Features["pdf"]);
     }
 
+    [Fact]
+    public async Task PlanSavedByAnotherInstanceMakesThisInstancePremium()
+    {
+        var world = new World();
+        await world.StartAndSettle();
+        var (first, firstMode) = (world.Repository, world.Mode);
+        var changes = 0;
+        firstMode.ModeChanged += (_, _) => Interlocked.Increment(ref changes);
+        world.Store.GrantLicense(world.Yearly.Skus[1]);
+
+        world.Start();
+        await world.StartAndSettle();
+
+        Assert.True(world.Mode.IsPremium);
+        for (var i = 0; i < 100 && !firstMode.IsPremium; i++)
+        {
+            await Task.Delay(50);
+        }
+
+        await Task.Delay(200);
+        Assert.True(firstMode.IsPremium);
+        Assert.Equal(1, changes);
+        GC.KeepAlive(first);
+    }
+
     private static void SetLastRefresh(World world, DateTime time)
     {
         var document = JsonNode.Parse(File.ReadAllText(world.SettingsPath));

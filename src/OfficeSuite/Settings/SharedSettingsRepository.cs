@@ -7,19 +7,30 @@ namespace OfficeSuite.Settings;
 
 /// <summary>
 /// Shared settings in one JSON file, an object of categories holding their keys' values. Writers
-/// take a lock file, so an atomic load-modify-store holds across processes, and the subscribers of
-/// this repository hear of the keys its stores changed.
+/// take a lock file, so an atomic load-modify-store holds across processes. The file is watched, so
+/// the subscribers hear once of each change to the keys of their category, whoever wrote it: this
+/// repository, another one over the same file, or another process.
 /// </summary>
 public class SharedSettingsRepository : ISharedSettingsRepository
 {
     private readonly string path;
     private readonly object sync = new();
     private readonly List<Subscription> subscriptions = new();
+    private readonly FileSystemWatcher watcher;
     private JsonObject cache;
+    private JsonObject told;
 
     public SharedSettingsRepository(string path)
     {
         this.path = path;
+        var fullPath = Path.GetFullPath(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
+        told = Read();
+        watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath));
+        watcher.Changed += FileChanged;
+        watcher.Created += FileChanged;
+        watcher.Renamed += FileChanged;
+        watcher.EnableRaisingEvents = true;
     }
 
     public T Load<T>(ISettingsFactory<T> factory) where T : ISettings
@@ -39,8 +50,9 @@ public class SharedSettingsRepository : ISharedSettingsRepository
         using (Lock())
         {
             var document = Read();
-            changes = Apply(settings, document);
+            Apply(settings, document);
             Write(document);
+            changes = Tell(document);
         }
 
         Notify(changes);
@@ -66,8 +78,9 @@ public class SharedSettingsRepository : ISharedSettingsRepository
             var document = Read();
             var settings = Fill(factory.CreateSettings(), document);
             action(settings);
-            changes = Apply(settings, document);
+            Apply(settings, document);
             Write(document);
+            changes = Tell(document);
         }
 
         Notify(changes);
@@ -98,12 +111,8 @@ public class SharedSettingsRepository : ISharedSettingsRepository
         return settings;
     }
 
-    /// <summary>
-    /// Writes the settings' values into the document and answers the changed key names by category.
-    /// </summary>
-    private static Dictionary<string, List<string>> Apply<T>(T settings, JsonObject document) where T : ISettings
+    private static void Apply<T>(T settings, JsonObject document) where T : ISettings
     {
-        var changes = new Dictionary<string, List<string>>();
         foreach (var (key, value) in ((QuareFen.Configuration.LocalStorageSettings.Settings)(object)settings).Values)
         {
             var node = value is JsonNode json ? json.DeepClone() : JsonSerializer.SerializeToNode(value);
@@ -112,19 +121,49 @@ public class SharedSettingsRepository : ISharedSettingsRepository
                 document[key.Category] = category = new JsonObject();
             }
 
-            if (!JsonNode.DeepEquals(category[key.Name], node))
-            {
-                category[key.Name] = node;
-                if (!changes.TryGetValue(key.Category, out var names))
-                {
-                    changes[key.Category] = names = new List<string>();
-                }
+            category[key.Name] = node;
+        }
+    }
 
-                names.Add(key.Name);
+    /// <summary>
+    /// Answers the key names, by category, in which the document differs from the one last told,
+    /// and keeps it as told. Called under the lock file, so each change is told once.
+    /// </summary>
+    private Dictionary<string, List<string>> Tell(JsonObject document)
+    {
+        var changes = new Dictionary<string, List<string>>();
+        foreach (var name in document.Select(category => category.Key).Union(told.Select(category => category.Key)))
+        {
+            var now = document[name] as JsonObject ?? new JsonObject();
+            var before = told[name] as JsonObject ?? new JsonObject();
+            var keys = now.Select(key => key.Key).Union(before.Select(key => key.Key)).Where(key => !JsonNode.DeepEquals(now[key], before[key])).ToList();
+            if (keys.Count > 0)
+            {
+                changes[name] = keys;
             }
         }
 
+        told = (JsonObject)document.DeepClone();
         return changes;
+    }
+
+    private void FileChanged(object sender, FileSystemEventArgs e)
+    {
+        Dictionary<string, List<string>> changes;
+        try
+        {
+            using (Lock())
+            {
+                changes = Tell(Read());
+            }
+        }
+        catch (Exception exception) when (exception is IOException or JsonException)
+        {
+            // A writer that writes the file in place is still at it; its last change event follows.
+            return;
+        }
+
+        Notify(changes);
     }
 
     private JsonObject Read()

@@ -20,8 +20,8 @@ public interface ISettingsRepository
     void LoadAndStoreAtomic<T>(Action<T> action, ISettingsFactory<T> factory) where T : ISettings;
 
     /// <summary>
-    /// Calls back with the names of the keys of the category that a store through this repository
-    /// changed, posted to the given context when there is one.
+    /// Calls back once with the names of the keys of the category that each change to the stored
+    /// settings changed, whoever made it, posted to the given context when there is one.
     /// </summary>
     IDisposable SubscribeForValueChanges(string category, Action<IEnumerable<string>> onChanged, SynchronizationContext synchronizationContext);
 }
