@@ -186,7 +186,6 @@ public class SharedSettingsRepository : ISharedSettingsRepository
     /// </summary>
     private FileStream Lock()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
         while (true)
         {
             try
