@@ -109,6 +109,7 @@ public class TrialCampaignPriceTests
         var weekly = new StoreProduct("9NWEEK", "weekly", "Durable", new StoreSku("9NWEEK/0010", new StorePrice("USD", "$5.99"), new StoreSubscriptionInfo(1, StoreDurationUnit.Month, 2, StoreDurationUnit.Week)));
 
         Assert.Equal("$4.99", world.Yearly.GetPricePerMonth());
+        Assert.Equal("$19.99", new StoreProduct("9NPLUS", "plus", "Durable", new StoreSku("9NPLUS/0010", new StorePrice("USD", "$19.99"), new StoreSubscriptionInfo(1, StoreDurationUnit.Month))).GetPricePerMonth());
         Assert.Equal((14u, true, true), (weekly.GetTrialPeriodInDays(), weekly.IsTrial(), weekly.IsSubscription()));
         Assert.False(world.App.IsTrial());
         Assert.False(((StoreProduct)null).TryGetBillingPeriod(out _));

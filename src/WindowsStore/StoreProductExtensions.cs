@@ -75,7 +75,7 @@ namespace MiraLor.WindowsStore
             if (priceFormater.TryParse(price.FormattedPrice, out double priceLong))
             {
                 uint numberOfMonths = GetNumberOfMonths(sku.SubscriptionInfo);
-                double priceForOneMonth = Math.Floor((((double)priceLong) / numberOfMonths) * 100) / 100;
+                double priceForOneMonth = (double)(Math.Floor((((decimal)priceLong) / numberOfMonths) * 100) / 100);
                 return priceFormater.FormatDouble(priceForOneMonth);
             }
 
