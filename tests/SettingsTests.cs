@@ -53,12 +53,7 @@ public class SettingsTests
         Assert.Empty(heard);
         callback(state);
         Assert.Equal(["OccupiedPurchasesForAnonymous"], heard);
-        for (var i = 0; i < 100 && otherHeard.Count == 0; i++)
-        {
-            await Task.Delay(50);
-        }
-
-        await Task.Delay(200);
+        await World.Settle(() => otherHeard.Count > 0);
         lock (otherHeard)
         {
             Assert.Equal(["OccupiedPurchasesForAnonymous"], otherHeard);

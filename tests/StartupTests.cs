@@ -194,12 +194,7 @@ public class StartupTests
         await world.StartAndSettle();
 
         Assert.True(world.Mode.IsPremium);
-        for (var i = 0; i < 100 && !firstMode.IsPremium; i++)
-        {
-            await Task.Delay(50);
-        }
-
-        await Task.Delay(200);
+        await World.Settle(() => firstMode.IsPremium);
         Assert.True(firstMode.IsPremium);
         Assert.Equal(1, changes);
         GC.KeepAlive(first);

@@ -126,6 +126,20 @@ public sealed class World :
         await startup.WhenSettledAsync(new CancellationTokenSource(10_000).Token);
     }
 
+    /// <summary>
+    /// Waits until the condition holds (at most five seconds), then a little longer, so that a
+    /// change told twice would be seen.
+    /// </summary>
+    public static async Task Settle(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++)
+        {
+            await Task.Delay(50);
+        }
+
+        await Task.Delay(200);
+    }
+
     public void SetInApps(params string[] inApps)
     {
         InAppIds = inApps;

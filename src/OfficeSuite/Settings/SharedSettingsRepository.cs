@@ -23,10 +23,10 @@ public class SharedSettingsRepository : ISharedSettingsRepository
     public SharedSettingsRepository(string path)
     {
         this.path = path;
-        var fullPath = Path.GetFullPath(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
+        var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+        Directory.CreateDirectory(folder);
         told = Read();
-        watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath));
+        watcher = new FileSystemWatcher(folder, Path.GetFileName(path));
         watcher.Changed += FileChanged;
         watcher.Created += FileChanged;
         watcher.Renamed += FileChanged;
