@@ -244,11 +244,11 @@ namespace MiraLor.WindowsStore
             List<StoreProduct> result = new List<StoreProduct>();
             // Keyed by InAppOfferToken, not by Store ID, because callers pass in-app IDs.
             // ToDictionary throws if two products share a token.
-            var sorePurchases = storeProductsQueryResult.Products.Values.ToDictionary(p => p.InAppOfferToken, p => p);
+            var storeProducts = storeProductsQueryResult.Products.Values.ToDictionary(p => p.InAppOfferToken, p => p);
 
             foreach (var inAppId in inAppsIds)
             {
-                if (sorePurchases.TryGetValue(inAppId, out StoreProduct storeProduct))
+                if (storeProducts.TryGetValue(inAppId, out StoreProduct storeProduct))
                 {
                     // Consumables skip the supported-ID filter. Only non-consumables must be in
                     // the supported list, or be let through when that list is empty.

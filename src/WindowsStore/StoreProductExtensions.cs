@@ -72,10 +72,10 @@ namespace MiraLor.WindowsStore
             StorePrice price = sku.Price;
             var priceFormater = new PriceFormater(price.CurrencyCode);
 
-            if (priceFormater.TryParse(price.FormattedPrice, out double priceLong))
+            if (priceFormater.TryParse(price.FormattedPrice, out double parsedPrice))
             {
                 uint numberOfMonths = GetNumberOfMonths(sku.SubscriptionInfo);
-                double priceForOneMonth = (double)(Math.Floor((((decimal)priceLong) / numberOfMonths) * 100) / 100);
+                double priceForOneMonth = (double)(Math.Floor((decimal)parsedPrice / numberOfMonths * 100) / 100);
                 return priceFormater.FormatDouble(priceForOneMonth);
             }
 

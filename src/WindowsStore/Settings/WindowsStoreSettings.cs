@@ -115,10 +115,10 @@ public class WindowsStoreSettings : IWindowsStoreSettings
         {
             sharedSettingsRepository.ReadWriteAtomic(settings =>
             {
-                var anonymousEmails = this.GetOccupiedPurchasesForAnonymous(settings);
-                if (anonymousEmails.Add(id))
+                var occupiedPurchasesForAnonymous = this.GetOccupiedPurchasesForAnonymous(settings);
+                if (occupiedPurchasesForAnonymous.Add(id))
                 {
-                    this.SetOccupiedPurchasesForAnonymous(settings, anonymousEmails);
+                    this.SetOccupiedPurchasesForAnonymous(settings, occupiedPurchasesForAnonymous);
                 }
             });
         }
@@ -139,15 +139,15 @@ public class WindowsStoreSettings : IWindowsStoreSettings
             sharedSettingsRepository.ReadWriteAtomic(settings =>
             {
                 var occupiedPurchases = this.GetOccupiedPurchasesForAccounts(settings);
-                var anonymousEmails = this.GetOccupiedPurchasesForAnonymous(settings);
+                var occupiedPurchasesForAnonymous = this.GetOccupiedPurchasesForAnonymous(settings);
                 if (occupiedPurchases.Remove(id))
                 {
                     this.SetOccupiedPurchasesForAccounts(settings, occupiedPurchases);
                 }
 
-                if (anonymousEmails.Remove(id))
+                if (occupiedPurchasesForAnonymous.Remove(id))
                 {
-                    this.SetOccupiedPurchasesForAnonymous(settings, anonymousEmails);
+                    this.SetOccupiedPurchasesForAnonymous(settings, occupiedPurchasesForAnonymous);
                 }
             });
         }
