@@ -173,8 +173,7 @@ namespace MiraLor.WindowsStore
         {
             StoreContext context = GetContext();
             StoreProductQueryResult storeProductsQueryResult = await context.GetStoreProductsAsync(subscriptionKinds, new[] { productStoreId });
-            StoreProduct result = SearchForProduct(productStoreId, storeProductsQueryResult);
-            return result;
+            return SearchForProduct(productStoreId, storeProductsQueryResult);
         }
 
         public async Task<StoreProduct> GetPurchasedProductAsync(string inAppId)

@@ -73,9 +73,7 @@ public class MicrosoftStoreUpgrader : IMicrosoftStoreUpgrader
         {
             var handle = ownerWindow.Get();
 
-            var search = await FindCoreAsync(handle, inAppId);
-
-            return search;
+            return await FindCoreAsync(handle, inAppId);
         }
         catch (ServerUnavailableException exc)
         {
